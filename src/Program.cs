@@ -152,7 +152,7 @@ namespace PingWebsite
                     WebRequest req = WebRequest.Create(strWebsiteAddress);
                     // GetResponse throws on an HTTP error status or a network failure, so reaching
                     // the next line means the page answered.
-                    System.IO.StreamReader sr = new System.IO.StreamReader(req.GetResponse().GetResponseStream());
+                    using System.IO.StreamReader sr = new System.IO.StreamReader(req.GetResponse().GetResponseStream());
                     // The body is only read when -o is given without -s; success does not depend
                     // on reading it.
                     if (!_bSilentMode && _bOuputHTTPResponse)
@@ -181,7 +181,7 @@ namespace PingWebsite
                     Console.WriteLine(String.Format("Performing ping for URL '{0}'", strWebsiteAddress));
                 }
 
-                Ping pPing = new Ping();
+                using Ping pPing = new Ping();
                 try
                 {
                     bResult = (pPing.Send(strWebsiteAddress).Status == IPStatus.Success);
@@ -210,23 +210,21 @@ namespace PingWebsite
                 Console.WriteLine(String.Format("Attempting to open socket on server '{0}' port {1}", strServerName, nPortNumber));
             }
 
-            // Only the first resolved address is tried. A lookup failure throws here, outside the
-            // try, so it is not turned into a FAILED result.
-            IPAddress ipAddress = Dns.GetHostEntry(strServerName).AddressList[0];
-            Socket sSocket = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-
-            // Only SocketException is caught; a port outside the valid range throws a different
-            // exception.
+            // Only the first resolved address is tried. A lookup failure, a name with no addresses
+            // and a port outside the valid range are reported as a FAILED result.
             try
             {
+                IPAddress ipAddress = Dns.GetHostEntry(strServerName).AddressList[0];
+                using Socket sSocket = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+
                 sSocket.Connect(ipAddress, nPortNumber);
                 bResult = true;
             }
-            catch (SocketException se)
+            catch (Exception exception)
             {
                 if (!_bSilentMode)
                 {
-                    Console.WriteLine(String.Format("Error returned:  '{0}'", se.Message));
+                    Console.WriteLine(String.Format("Error returned:  '{0}'", exception.Message));
                 }
             }
 

@@ -179,9 +179,12 @@ namespace PingWebsite.Tests
             Assert.EndsWith("yes\n", strOutput);
             Assert.Equal(0, nExitCode);
 
-            // The closed port comes first: the open one is still tried after it fails.
-            (strOutput, nExitCode) = Run("-p", "127.0.0.1", _servers.ClosedPort, "-p", "127.0.0.1", _servers.OpenPort);
+            // A closed port, a name that does not resolve and a port out of range each fail; the
+            // open one is still tried after them.
+            (strOutput, nExitCode) = Run("-p", "127.0.0.1", _servers.ClosedPort, "-p", "no such host", _servers.OpenPort,
+                "-p", "127.0.0.1", "-1", "-p", "127.0.0.1", _servers.OpenPort);
             Assert.Contains($"port {_servers.ClosedPort}\nError returned:", strOutput);
+            Assert.Equal(3, strOutput.Split("Opening socket FAILED").Length - 1);
             Assert.Contains($"Opening socket FAILED\nAttempting to open socket on server '127.0.0.1' port {_servers.OpenPort}\nOpening socket SUCCEEDED\nno\n", strOutput);
             Assert.Equal(255, nExitCode);
         }
