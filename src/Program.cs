@@ -34,7 +34,7 @@ namespace PingWebsite
             }
 
             bool bResult = false;
-            bool bWebsitePingFailed = false;
+            bool bWebsiteTried = false;
             for (int nArgument = 0; nArgument < saArguments.Length; ++nArgument)
             {
                 if (saArguments[nArgument] == "-p")
@@ -79,9 +79,9 @@ namespace PingWebsite
                 }
                 else
                 {
-                    // Set before the attempt, so this flag means "a site was tried", not that one
-                    // failed. It lets the port check below know a site result must count.
-                    bWebsitePingFailed = true;
+                    // Set before the attempt. It lets the port check below know a site result must
+                    // count.
+                    bWebsiteTried = true;
                     if (IsWebsiteAccessible(saArguments[nArgument]))
                     {
                         bResult = true;
@@ -97,7 +97,7 @@ namespace PingWebsite
                 // With no port entries the result is just whether a site answered. With port
                 // entries, every port must open, and if any site argument was tried, one of them
                 // must also have answered; with only -p arguments the site check is skipped.
-                bResult = (CheckPorts(_listPortCheckTestEntries) && (!bWebsitePingFailed || bResult));
+                bResult = (CheckPorts(_listPortCheckTestEntries) && (!bWebsiteTried || bResult));
             }
 
             if (!_bSilentMode)
