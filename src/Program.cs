@@ -18,7 +18,7 @@ namespace PingWebsite
     class Program
     {
         static private bool _bSilentMode = false;
-        static private bool _bOuputHTTPResponse = false;
+        static private bool _bOutputHTTPResponse = false;
         static private List<PortCheckTestEntry> _listPortCheckTestEntries = new List<PortCheckTestEntry>();
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace PingWebsite
                 else
                 if (saArguments[nArgument] == "-o")
                 {
-                    _bOuputHTTPResponse = true;
+                    _bOutputHTTPResponse = true;
                 }
                 else
                 {
@@ -155,7 +155,7 @@ namespace PingWebsite
                     using System.IO.StreamReader sr = new System.IO.StreamReader(req.GetResponse().GetResponseStream());
                     // The body is only read when -o is given without -s; success does not depend
                     // on reading it.
-                    if (!_bSilentMode && _bOuputHTTPResponse)
+                    if (!_bSilentMode && _bOutputHTTPResponse)
                     {
                         Console.WriteLine("Response:");
                     
